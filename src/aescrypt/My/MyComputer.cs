@@ -1,0 +1,16 @@
+#pragma warning disable 1591
+
+namespace AESCrypt.My {
+    
+    
+    [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
+    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("MyTemplate", "10.0.0.0")]
+    internal class MyComputer : global::Microsoft.VisualBasic.Devices.Computer {
+        [global::System.Diagnostics.DebuggerHidden()]
+        [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
+        public MyComputer() {
+        }
+    }
+}
+
+#pragma warning restore 1591

@@ -1,0 +1,331 @@
+using System;
+using System.IO;
+using System.Security.Cryptography;
+using System.Security;
+using Microsoft.VisualBasic;
+using Microsoft.VisualBasic.CompilerServices;
+
+namespace aescrypt
+{
+	[StandardModule]
+	sealed class aesCrypto
+	{
+		private enum CryptoAction
+		{
+			ActionEncrypt = 1,
+			ActionDecrypt = 2
+		}
+
+		static string strFileToEncrypt;
+		static string strFileToDecrypt;
+		static string strOutputEncrypt;
+		static string strOutputDecrypt;
+
+		static string strCrypt;
+		static string strInput;
+		static string strOutput;
+		static string strKey;
+		static string strSalt;
+		static string strIterations;
+
+		static int strIterationsLoop = 1;
+
+		static FileStream fsInput;
+		static FileStream fsOutput;
+
+		static string[] cla = Environment.GetCommandLineArgs();
+
+		[STAThread]
+		public static void Main()
+		{
+			Console.WriteLine("\r\naescrypt.exe - provided by cryptotools.example");
+			Console.WriteLine("------------------------------------------------------------------------------");
+
+			if (cla.Length > 1)
+			{
+				foreach (string arg in cla)
+				{
+					if (arg.Contains("-crypt"))
+					{
+						int intPosition = Strings.InStr(arg, ":", CompareMethod.Binary);
+						string strCommand = arg.Substring(0, intPosition - 2);
+						strCrypt = arg.Substring(intPosition + ":".Length - 1);
+					}
+
+					if (arg.Contains("-input"))
+					{
+						int intPosition = Strings.InStr(arg, ":", CompareMethod.Binary);
+						string strCommand = arg.Substring(0, intPosition - 2);
+						strInput = arg.Substring(intPosition + ":".Length - 1);
+					}
+
+					if (arg.Contains("-output"))
+					{
+						int intPosition = Strings.InStr(arg, ":", CompareMethod.Binary);
+						string strCommand = arg.Substring(0, intPosition - 2);
+						strOutput = arg.Substring(intPosition + ":".Length - 1);
+					}
+
+					if (arg.Contains("-key"))
+					{
+						int intPosition = Strings.InStr(arg, ":", CompareMethod.Binary);
+						string strCommand = arg.Substring(0, intPosition - 2);
+						strKey = arg.Substring(intPosition + ":".Length - 1);
+					}
+
+					if (arg.Contains("-salt"))
+					{
+						int intPosition = Strings.InStr(arg, ":", CompareMethod.Binary);
+						string strCommand = arg.Substring(0, intPosition - 2);
+						strSalt = arg.Substring(intPosition + ":".Length - 1);
+					}
+
+					if (arg.Contains("-iterations"))
+					{
+						int intPosition = Strings.InStr(arg, ":", CompareMethod.Binary);
+						string strCommand = arg.Substring(0, intPosition - 2);
+						strIterations = arg.Substring(intPosition + ":".Length - 1);
+					}
+				}
+			}
+
+			if ((Strings.Len(strCrypt) > 0) && (Strings.Len(strInput) > 0) && (Strings.Len(strOutput) > 0) && (Strings.Len(strKey) > 0) && (Strings.Len(strSalt) > 0) && (Strings.Len(strIterations) > 0))
+			{
+				byte[] bytKey = CreateKey(strKey);
+				byte[] bytSalt = CreateSalt(strSalt);
+
+				if (strCrypt == "en")
+				{
+					Console.WriteLine("Crypt:      Encrypt");					
+				}
+				else if (strCrypt == "de")
+				{
+					Console.WriteLine("Crypt:      Decrypt");
+				}
+
+				Console.WriteLine("Input:      " + strInput);
+				Console.WriteLine("Output:     " + strOutput);
+				Console.WriteLine("Key:        " + strKey);
+				Console.WriteLine("Salt:       " + strSalt);
+				Console.WriteLine("Iterations: " + strIterations);
+				Console.WriteLine("");
+
+				if (strCrypt == "en")
+				{
+					EncryptOrDecryptFile(strInput, strOutput, bytKey, bytSalt, CryptoAction.ActionEncrypt, Conversions.ToInteger(strIterations), strIterationsLoop);
+				}
+				else if (strCrypt == "de")
+				{
+					EncryptOrDecryptFile(strInput, strOutput, bytKey, bytSalt, CryptoAction.ActionDecrypt, Conversions.ToInteger(strIterations), strIterationsLoop);
+				}
+
+			}
+			else
+			{
+				Console.WriteLine("Error: Missing arguments. Please make sure you have specified all arguments:\r\n\r\n");
+				Console.WriteLine("aescrypt.exe\r\n");
+				Console.WriteLine("  -crypt:de|en           ' de = Decrypt, en = Encrypt");
+				Console.WriteLine("  -input:inputfile.txt   ' Specify your inputfile");
+				Console.WriteLine("  -output:outputfile.txt ' Specify your outputfile");
+				Console.WriteLine("  -key:YourKey           ' Specify your key");
+				Console.WriteLine("  -salt:YourSalt         ' Specify your salt");
+				Console.WriteLine("  -iterations:2048       ' Specify how many iterations\r\n\r\n");
+			}
+		}
+
+		private static byte[] CreateKey(string strKey)
+		{
+			char[] chrTmp = strKey.ToCharArray();
+			byte[] bytKey = new byte[chrTmp.GetUpperBound(0) + 1];
+			int intCtr = 0;
+			int intLoopTmp = chrTmp.GetUpperBound(0);
+
+			for (intCtr = 0; intCtr <= intLoopTmp; intCtr++)
+			{
+				bytKey[intCtr] = (byte)Strings.Asc(chrTmp[intCtr]);
+			}
+
+			SHA512Managed objHash = new SHA512Managed();
+			byte[] bytTmp = objHash.ComputeHash(bytKey);
+
+			byte[] bytHashKey = new byte[32];
+			intCtr = 0;
+			do
+			{
+				bytHashKey[intCtr] = bytTmp[intCtr];
+				intCtr = intCtr + 1;
+			} while (intCtr <= 31);
+
+			return bytHashKey;
+		}
+
+		private static byte[] CreateSalt(string strSalt)
+		{
+			char[] chrTmp = strSalt.ToCharArray();
+			byte[] bytSalt = new byte[chrTmp.GetUpperBound(0) + 1];
+			int intCtr = 0;
+
+			int intLoopTmp = chrTmp.GetUpperBound(0);
+
+			for (intCtr = 0; intCtr <= intLoopTmp; intCtr++)
+			{
+				bytSalt[intCtr] = (byte)Strings.Asc(chrTmp[intCtr]);
+			}
+
+			SHA512Managed objHash = new SHA512Managed();
+			byte[] bytTmp = objHash.ComputeHash(bytSalt);
+
+			byte[] bytHashSalt = new byte[16];
+
+			intCtr = 32;
+			do
+			{
+				bytHashSalt[intCtr - 32] = bytTmp[intCtr];
+				intCtr = intCtr + 1;
+			} while (intCtr <= 47);
+
+			return bytHashSalt;
+		}
+
+		private static bool SetProjectError(Exception ex)
+		{
+			ProjectData.SetProjectError(ex);
+			return true;
+		}
+
+		private static void EncryptOrDecryptFile(string strInputFile, string strOutputFile, byte[] bytKey, byte[] bytSalt, CryptoAction Direction, int strIterations, int strIterationsLoop)
+		{
+			try
+			{
+
+				do
+				{ 
+					if (strIterationsLoop == 1)
+					{
+						fsInput = new FileStream(strInputFile, FileMode.Open, FileAccess.Read);
+						fsOutput = new FileStream(strOutputFile + "." + Conversions.ToString(strIterationsLoop), FileMode.OpenOrCreate, FileAccess.Write);
+						fsOutput.SetLength(0);
+					}
+					else
+					{
+						int intLoop = strIterationsLoop - 1;
+
+						fsInput = new FileStream(strOutputFile + "." + Conversions.ToString(intLoop), FileMode.Open, FileAccess.Read);
+						fsOutput = new FileStream(strOutputFile + "." + Conversions.ToString(strIterationsLoop), FileMode.OpenOrCreate, FileAccess.Write);
+					}
+
+					byte[] bytBuffer = new byte[4096 + 1];
+					int intBytesRead = 0;
+					long lngBytesProcessed = 0;
+					long lngFileLength = fsInput.Length;
+					int intReadSize = 4096;
+
+					RijndaelManaged objRijndael = new RijndaelManaged();
+					CryptoStream objCryptoStream = null;
+
+					switch (Direction)
+					{
+						case CryptoAction.ActionEncrypt:
+							objCryptoStream = new CryptoStream(fsOutput, objRijndael.CreateEncryptor(bytKey, bytSalt), CryptoStreamMode.Write);
+							break;
+
+						case CryptoAction.ActionDecrypt:
+							objCryptoStream = new CryptoStream(fsOutput, objRijndael.CreateDecryptor(bytKey, bytSalt), CryptoStreamMode.Write);
+							break;
+					}
+
+
+
+					while (lngBytesProcessed < lngFileLength)
+					{
+						intBytesRead = fsInput.Read(bytBuffer, 0, intReadSize);
+						objCryptoStream.Write(bytBuffer, 0, intBytesRead);
+						lngBytesProcessed = lngBytesProcessed + intBytesRead;
+
+					}
+
+
+					objCryptoStream.Close();
+					fsInput.Close();
+					fsOutput.Close();
+
+					if (Direction == CryptoAction.ActionEncrypt)
+					{
+						Console.WriteLine(Conversions.ToString(strIterationsLoop) + ": Bytes processed = " + lngBytesProcessed.ToString());
+					}
+					else
+					{
+						Console.WriteLine(Conversions.ToString(strIterationsLoop) + ": Bytes processed = " + lngBytesProcessed.ToString());
+					}
+
+					if (strIterationsLoop == 1)
+					{
+						strFileToDecrypt = strInputFile;
+
+						if (File.Exists(strFileToDecrypt) == true)
+						{
+							File.Delete(strFileToDecrypt);
+							Console.WriteLine(Conversions.ToString(strIterationsLoop) + ": Cleanup = " + strFileToDecrypt + " deleted");
+						}
+					}
+					else
+					{
+						strFileToDecrypt = strOutputFile + "." + Conversions.ToString(strIterationsLoop - 1);
+
+						if (File.Exists(strFileToDecrypt) == true)
+						{
+							File.Delete(strFileToDecrypt);
+							Console.WriteLine(Conversions.ToString(strIterationsLoop) + ": Cleanup = " + strFileToDecrypt + " deleted");
+						}
+					}
+
+					if (strIterationsLoop == strIterations)
+					{
+						if (File.Exists(strOutputFile + "." + Conversions.ToString(strIterationsLoop)) == true)
+						{
+							File.Move(strOutputFile + "." + Conversions.ToString(strIterationsLoop), strOutput);
+							Console.WriteLine(Conversions.ToString(strIterationsLoop) + ": Output = " + strOutput);
+						}
+					}
+
+					strIterationsLoop = strIterationsLoop + 1;
+
+				} while (strIterationsLoop <= strIterations);
+
+				Console.WriteLine("\r\nComplete!");
+			}
+			catch (Exception ex) when (SetProjectError(ex) && Information.Err().Number == 53)
+			{
+				Console.WriteLine("Error: " + Information.Err().Description + "\r\n");
+				ProjectData.ClearProjectError();
+			}
+			catch (Exception ex)
+			{
+				ProjectData.SetProjectError(ex);
+				if (fsInput != null)
+				{
+					fsInput.Close();
+				}
+				if (fsOutput != null)
+				{
+					fsOutput.Close();
+				}
+
+				if (Direction == CryptoAction.ActionDecrypt)
+				{
+					FileInfo objFileInfo = new FileInfo(strInput);
+					objFileInfo.Delete();
+
+					Console.WriteLine("Error: Please check to make sure that you entered the correct password\r\n");
+				}
+				else
+				{
+					FileInfo objFileInfo = new FileInfo(strInput);
+					objFileInfo.Delete();
+					Console.WriteLine("Error: This file cannot be encrypted\r\n");
+				}
+				ProjectData.ClearProjectError();
+			}
+		}
+	}
+}
