@@ -313,14 +313,14 @@ namespace aescrypt
 
 				if (Direction == CryptoAction.ActionDecrypt)
 				{
-					FileInfo objFileInfo = new FileInfo(strInput);
+					FileInfo objFileInfo = new FileInfo(strOutputFile + "." + Conversions.ToString(strIterationsLoop));
 					objFileInfo.Delete();
 
 					Console.WriteLine("Error: Please check to make sure that you entered the correct password\r\n");
 				}
 				else
 				{
-					FileInfo objFileInfo = new FileInfo(strInput);
+					FileInfo objFileInfo = new FileInfo(strOutputFile + "." + Conversions.ToString(strIterationsLoop));
 					objFileInfo.Delete();
 					Console.WriteLine("Error: This file cannot be encrypted\r\n");
 				}
