@@ -89,7 +89,7 @@ namespace AESCrypt.Tests
 		}
 
 		[Fact]
-		public void AescryptReportsItsErrorsAndKeepsTheEncryptedFile()
+		public void AescryptReportsItsErrorsAndKeepsItsInput()
 		{
 			Assert.Contains("Error: Missing arguments.", Aescrypt("-crypt:en", "-input:in.bin", "-output:enc.bin", "-key:K1", "-salt:S1"));
 			Assert.Contains("Error: Could not find file", Aescrypt("-crypt:en", "-input:missing.bin", "-output:enc.bin", "-key:K1", "-salt:S1", "-iterations:2"));
@@ -105,6 +105,12 @@ namespace AESCrypt.Tests
 
 			Aescrypt("-crypt:de", "-input:enc.bin", "-output:out.bin", "-key:K1", "-salt:S1", "-iterations:2");
 			Assert.Equal(data, File.ReadAllBytes(InDir("out.bin")));
+
+			File.WriteAllText(InDir("taken.bin"), "taken");
+			Assert.Contains("Error: This file cannot be encrypted",
+				Aescrypt("-crypt:en", "-input:out.bin", "-output:taken.bin", "-key:K1", "-salt:S1", "-iterations:2"));
+			Assert.Equal(data, File.ReadAllBytes(InDir("out.bin")));
+			Assert.Equal("taken", File.ReadAllText(InDir("taken.bin")));
 		}
 	}
 }

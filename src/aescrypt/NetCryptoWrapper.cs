@@ -246,6 +246,7 @@ namespace AESCrypt
 			}
 
 			RijndaelCipher.Clear();
+			Array.Resize(ref decrypted, iCount);
 			return decrypted;
 		}
 

@@ -45,42 +45,42 @@ namespace aescrypt
 			{
 				foreach (string arg in cla)
 				{
-					if (arg.Contains("-crypt"))
+					if (arg.StartsWith("-crypt:"))
 					{
 						int intPosition = Strings.InStr(arg, ":", CompareMethod.Binary);
 						string strCommand = arg.Substring(0, intPosition - 2);
 						strCrypt = arg.Substring(intPosition + ":".Length - 1);
 					}
 
-					if (arg.Contains("-input"))
+					if (arg.StartsWith("-input:"))
 					{
 						int intPosition = Strings.InStr(arg, ":", CompareMethod.Binary);
 						string strCommand = arg.Substring(0, intPosition - 2);
 						strInput = arg.Substring(intPosition + ":".Length - 1);
 					}
 
-					if (arg.Contains("-output"))
+					if (arg.StartsWith("-output:"))
 					{
 						int intPosition = Strings.InStr(arg, ":", CompareMethod.Binary);
 						string strCommand = arg.Substring(0, intPosition - 2);
 						strOutput = arg.Substring(intPosition + ":".Length - 1);
 					}
 
-					if (arg.Contains("-key"))
+					if (arg.StartsWith("-key:"))
 					{
 						int intPosition = Strings.InStr(arg, ":", CompareMethod.Binary);
 						string strCommand = arg.Substring(0, intPosition - 2);
 						strKey = arg.Substring(intPosition + ":".Length - 1);
 					}
 
-					if (arg.Contains("-salt"))
+					if (arg.StartsWith("-salt:"))
 					{
 						int intPosition = Strings.InStr(arg, ":", CompareMethod.Binary);
 						string strCommand = arg.Substring(0, intPosition - 2);
 						strSalt = arg.Substring(intPosition + ":".Length - 1);
 					}
 
-					if (arg.Contains("-iterations"))
+					if (arg.StartsWith("-iterations:"))
 					{
 						int intPosition = Strings.InStr(arg, ":", CompareMethod.Binary);
 						string strCommand = arg.Substring(0, intPosition - 2);
@@ -258,17 +258,7 @@ namespace aescrypt
 						Console.WriteLine(Conversions.ToString(strIterationsLoop) + ": Bytes processed = " + lngBytesProcessed.ToString());
 					}
 
-					if (strIterationsLoop == 1)
-					{
-						strFileToDecrypt = strInputFile;
-
-						if (File.Exists(strFileToDecrypt) == true)
-						{
-							File.Delete(strFileToDecrypt);
-							Console.WriteLine(Conversions.ToString(strIterationsLoop) + ": Cleanup = " + strFileToDecrypt + " deleted");
-						}
-					}
-					else
+					if (strIterationsLoop > 1)
 					{
 						strFileToDecrypt = strOutputFile + "." + Conversions.ToString(strIterationsLoop - 1);
 
@@ -285,6 +275,17 @@ namespace aescrypt
 						{
 							File.Move(strOutputFile + "." + Conversions.ToString(strIterationsLoop), strOutput);
 							Console.WriteLine(Conversions.ToString(strIterationsLoop) + ": Output = " + strOutput);
+						}
+					}
+
+					if (strIterationsLoop == strIterations)
+					{
+						strFileToDecrypt = strInputFile;
+
+						if (File.Exists(strFileToDecrypt) == true)
+						{
+							File.Delete(strFileToDecrypt);
+							Console.WriteLine(Conversions.ToString(strIterationsLoop) + ": Cleanup = " + strFileToDecrypt + " deleted");
 						}
 					}
 
