@@ -17,7 +17,7 @@ namespace aescrypt
 		}
 
 		static string strFileToEncrypt;
-		static string strFileToDecrypt;
+		static string strFileToDelete;
 		static string strOutputEncrypt;
 		static string strOutputDecrypt;
 
@@ -28,7 +28,7 @@ namespace aescrypt
 		static string strSalt;
 		static string strIterations;
 
-		static int strIterationsLoop = 1;
+		static int intIterationsLoop = 1;
 
 		static FileStream fsInput;
 		static FileStream fsOutput;
@@ -48,42 +48,36 @@ namespace aescrypt
 					if (arg.StartsWith("-crypt:"))
 					{
 						int intPosition = Strings.InStr(arg, ":", CompareMethod.Binary);
-						string strCommand = arg.Substring(0, intPosition - 2);
 						strCrypt = arg.Substring(intPosition + ":".Length - 1);
 					}
 
 					if (arg.StartsWith("-input:"))
 					{
 						int intPosition = Strings.InStr(arg, ":", CompareMethod.Binary);
-						string strCommand = arg.Substring(0, intPosition - 2);
 						strInput = arg.Substring(intPosition + ":".Length - 1);
 					}
 
 					if (arg.StartsWith("-output:"))
 					{
 						int intPosition = Strings.InStr(arg, ":", CompareMethod.Binary);
-						string strCommand = arg.Substring(0, intPosition - 2);
 						strOutput = arg.Substring(intPosition + ":".Length - 1);
 					}
 
 					if (arg.StartsWith("-key:"))
 					{
 						int intPosition = Strings.InStr(arg, ":", CompareMethod.Binary);
-						string strCommand = arg.Substring(0, intPosition - 2);
 						strKey = arg.Substring(intPosition + ":".Length - 1);
 					}
 
 					if (arg.StartsWith("-salt:"))
 					{
 						int intPosition = Strings.InStr(arg, ":", CompareMethod.Binary);
-						string strCommand = arg.Substring(0, intPosition - 2);
 						strSalt = arg.Substring(intPosition + ":".Length - 1);
 					}
 
 					if (arg.StartsWith("-iterations:"))
 					{
 						int intPosition = Strings.InStr(arg, ":", CompareMethod.Binary);
-						string strCommand = arg.Substring(0, intPosition - 2);
 						strIterations = arg.Substring(intPosition + ":".Length - 1);
 					}
 				}
@@ -112,11 +106,11 @@ namespace aescrypt
 
 				if (strCrypt == "en")
 				{
-					EncryptOrDecryptFile(strInput, strOutput, bytKey, bytSalt, CryptoAction.ActionEncrypt, Conversions.ToInteger(strIterations), strIterationsLoop);
+					EncryptOrDecryptFile(strInput, strOutput, bytKey, bytSalt, CryptoAction.ActionEncrypt, Conversions.ToInteger(strIterations), intIterationsLoop);
 				}
 				else if (strCrypt == "de")
 				{
-					EncryptOrDecryptFile(strInput, strOutput, bytKey, bytSalt, CryptoAction.ActionDecrypt, Conversions.ToInteger(strIterations), strIterationsLoop);
+					EncryptOrDecryptFile(strInput, strOutput, bytKey, bytSalt, CryptoAction.ActionDecrypt, Conversions.ToInteger(strIterations), intIterationsLoop);
 				}
 
 			}
@@ -193,25 +187,25 @@ namespace aescrypt
 			return true;
 		}
 
-		private static void EncryptOrDecryptFile(string strInputFile, string strOutputFile, byte[] bytKey, byte[] bytSalt, CryptoAction Direction, int strIterations, int strIterationsLoop)
+		private static void EncryptOrDecryptFile(string strInputFile, string strOutputFile, byte[] bytKey, byte[] bytSalt, CryptoAction Direction, int intIterations, int intIterationsLoop)
 		{
 			try
 			{
 
 				do
 				{ 
-					if (strIterationsLoop == 1)
+					if (intIterationsLoop == 1)
 					{
 						fsInput = new FileStream(strInputFile, FileMode.Open, FileAccess.Read);
-						fsOutput = new FileStream(strOutputFile + "." + Conversions.ToString(strIterationsLoop), FileMode.OpenOrCreate, FileAccess.Write);
+						fsOutput = new FileStream(strOutputFile + "." + Conversions.ToString(intIterationsLoop), FileMode.OpenOrCreate, FileAccess.Write);
 						fsOutput.SetLength(0);
 					}
 					else
 					{
-						int intLoop = strIterationsLoop - 1;
+						int intLoop = intIterationsLoop - 1;
 
 						fsInput = new FileStream(strOutputFile + "." + Conversions.ToString(intLoop), FileMode.Open, FileAccess.Read);
-						fsOutput = new FileStream(strOutputFile + "." + Conversions.ToString(strIterationsLoop), FileMode.OpenOrCreate, FileAccess.Write);
+						fsOutput = new FileStream(strOutputFile + "." + Conversions.ToString(intIterationsLoop), FileMode.OpenOrCreate, FileAccess.Write);
 					}
 
 					byte[] bytBuffer = new byte[4096 + 1];
@@ -251,47 +245,47 @@ namespace aescrypt
 
 					if (Direction == CryptoAction.ActionEncrypt)
 					{
-						Console.WriteLine(Conversions.ToString(strIterationsLoop) + ": Bytes processed = " + lngBytesProcessed.ToString());
+						Console.WriteLine(Conversions.ToString(intIterationsLoop) + ": Bytes processed = " + lngBytesProcessed.ToString());
 					}
 					else
 					{
-						Console.WriteLine(Conversions.ToString(strIterationsLoop) + ": Bytes processed = " + lngBytesProcessed.ToString());
+						Console.WriteLine(Conversions.ToString(intIterationsLoop) + ": Bytes processed = " + lngBytesProcessed.ToString());
 					}
 
-					if (strIterationsLoop > 1)
+					if (intIterationsLoop > 1)
 					{
-						strFileToDecrypt = strOutputFile + "." + Conversions.ToString(strIterationsLoop - 1);
+						strFileToDelete = strOutputFile + "." + Conversions.ToString(intIterationsLoop - 1);
 
-						if (File.Exists(strFileToDecrypt) == true)
+						if (File.Exists(strFileToDelete) == true)
 						{
-							File.Delete(strFileToDecrypt);
-							Console.WriteLine(Conversions.ToString(strIterationsLoop) + ": Cleanup = " + strFileToDecrypt + " deleted");
+							File.Delete(strFileToDelete);
+							Console.WriteLine(Conversions.ToString(intIterationsLoop) + ": Cleanup = " + strFileToDelete + " deleted");
 						}
 					}
 
-					if (strIterationsLoop == strIterations)
+					if (intIterationsLoop == intIterations)
 					{
-						if (File.Exists(strOutputFile + "." + Conversions.ToString(strIterationsLoop)) == true)
+						if (File.Exists(strOutputFile + "." + Conversions.ToString(intIterationsLoop)) == true)
 						{
-							File.Move(strOutputFile + "." + Conversions.ToString(strIterationsLoop), strOutput);
-							Console.WriteLine(Conversions.ToString(strIterationsLoop) + ": Output = " + strOutput);
+							File.Move(strOutputFile + "." + Conversions.ToString(intIterationsLoop), strOutput);
+							Console.WriteLine(Conversions.ToString(intIterationsLoop) + ": Output = " + strOutput);
 						}
 					}
 
-					if (strIterationsLoop == strIterations)
+					if (intIterationsLoop == intIterations)
 					{
-						strFileToDecrypt = strInputFile;
+						strFileToDelete = strInputFile;
 
-						if (File.Exists(strFileToDecrypt) == true)
+						if (File.Exists(strFileToDelete) == true)
 						{
-							File.Delete(strFileToDecrypt);
-							Console.WriteLine(Conversions.ToString(strIterationsLoop) + ": Cleanup = " + strFileToDecrypt + " deleted");
+							File.Delete(strFileToDelete);
+							Console.WriteLine(Conversions.ToString(intIterationsLoop) + ": Cleanup = " + strFileToDelete + " deleted");
 						}
 					}
 
-					strIterationsLoop = strIterationsLoop + 1;
+					intIterationsLoop = intIterationsLoop + 1;
 
-				} while (strIterationsLoop <= strIterations);
+				} while (intIterationsLoop <= intIterations);
 
 				Console.WriteLine("\r\nComplete!");
 			}
@@ -314,14 +308,14 @@ namespace aescrypt
 
 				if (Direction == CryptoAction.ActionDecrypt)
 				{
-					FileInfo objFileInfo = new FileInfo(strOutputFile + "." + Conversions.ToString(strIterationsLoop));
+					FileInfo objFileInfo = new FileInfo(strOutputFile + "." + Conversions.ToString(intIterationsLoop));
 					objFileInfo.Delete();
 
 					Console.WriteLine("Error: Please check to make sure that you entered the correct password\r\n");
 				}
 				else
 				{
-					FileInfo objFileInfo = new FileInfo(strOutputFile + "." + Conversions.ToString(strIterationsLoop));
+					FileInfo objFileInfo = new FileInfo(strOutputFile + "." + Conversions.ToString(intIterationsLoop));
 					objFileInfo.Delete();
 					Console.WriteLine("Error: This file cannot be encrypted\r\n");
 				}
