@@ -1,8 +1,8 @@
-using global::System;
-using global::System.Security.Cryptography;
-using global::System.Text;
-using global::Microsoft.VisualBasic;
-using global::Microsoft.VisualBasic.CompilerServices;
+using System;
+using System.Security.Cryptography;
+using System.Text;
+using Microsoft.VisualBasic;
+using Microsoft.VisualBasic.CompilerServices;
 
 namespace AESCrypt
 {
@@ -28,13 +28,10 @@ namespace AESCrypt
 		public static byte[] fCombineKey(byte[] KeyA, byte[] KeyB, byte[] KeyC)
 		{
 			int iRecord = 0;
+			for (iRecord = 0; iRecord <= Information.UBound(KeyA, 1); iRecord++)
 			{
-				int forEndVar = Information.UBound(KeyA, 1);
-				for (iRecord = 0; iRecord <= forEndVar; iRecord++)
-				{
-					KeyA[iRecord] = (byte)(KeyA[iRecord] ^ KeyB[iRecord]);
-					KeyA[iRecord] = (byte)(KeyA[iRecord] ^ KeyC[iRecord]);
-				}
+				KeyA[iRecord] = (byte)(KeyA[iRecord] ^ KeyB[iRecord]);
+				KeyA[iRecord] = (byte)(KeyA[iRecord] ^ KeyC[iRecord]);
 			}
 			return KeyA;
 		}
@@ -50,11 +47,8 @@ namespace AESCrypt
 
 			var retS = "";
 			int iLoops = 0;
-			{
-				int forEndVar1 = Information.UBound(bHash, 1);
-				for (iLoops = 0; iLoops <= forEndVar1; iLoops++)
-					retS = retS + Strings.Right("0" + Conversion.Hex(bHash[iLoops]), 2);
-			}
+			for (iLoops = 0; iLoops <= Information.UBound(bHash, 1); iLoops++)
+				retS = retS + Strings.Right("0" + Conversion.Hex(bHash[iLoops]), 2);
 			return retS;
 		}
 
@@ -75,17 +69,14 @@ namespace AESCrypt
 		{
 			byte[] bHash;
 
-			MD5Cng MD5CSP_hash = new MD5Cng();
-			bHash = MD5CSP_hash.ComputeHash(Encoding.Unicode.GetBytes(sIndata));
+			MD5Cng MD5CNG_hash = new MD5Cng();
+			bHash = MD5CNG_hash.ComputeHash(Encoding.Unicode.GetBytes(sIndata));
 
 			var retS = "";
 			int iLoops = 0;
-			{
-				int forEndVar2 = Information.UBound(bHash, 1);
-				for (iLoops = 0; iLoops <= forEndVar2; iLoops++)
-					retS = retS + Strings.Right("0" + Conversion.Hex(bHash[iLoops]), 2);
+			for (iLoops = 0; iLoops <= Information.UBound(bHash, 1); iLoops++)
+				retS = retS + Strings.Right("0" + Conversion.Hex(bHash[iLoops]), 2);
 
-			}
 			return retS;
 		}
 
@@ -104,16 +95,13 @@ namespace AESCrypt
 		{
 			byte[] bHash;
 
-			SHA1Cng SHA1CSP_hash = new SHA1Cng();
-			bHash = SHA1CSP_hash.ComputeHash(Encoding.Unicode.GetBytes(sIndata));
+			SHA1Cng SHA1CNG_hash = new SHA1Cng();
+			bHash = SHA1CNG_hash.ComputeHash(Encoding.Unicode.GetBytes(sIndata));
 
 			var retS = "";
 			int iLoops = 0;
-			{
-				int forEndVar3 = Information.UBound(bHash, 1);
-				for (iLoops = 0; iLoops <= forEndVar3; iLoops++)
-					retS = retS + Strings.Right("0" + Conversion.Hex(bHash[iLoops]), 2);
-			}
+			for (iLoops = 0; iLoops <= Information.UBound(bHash, 1); iLoops++)
+				retS = retS + Strings.Right("0" + Conversion.Hex(bHash[iLoops]), 2);
 
 			return retS;
 
@@ -141,11 +129,8 @@ namespace AESCrypt
 
 			var retS = "";
 			int iLoops = 0;
-			{
-				int forEndVar4 = Information.UBound(bHash, 1);
-				for (iLoops = 0; iLoops <= forEndVar4; iLoops++)
-					retS = retS + Strings.Right("0" + Conversion.Hex(bHash[iLoops]), 2);
-			}
+			for (iLoops = 0; iLoops <= Information.UBound(bHash, 1); iLoops++)
+				retS = retS + Strings.Right("0" + Conversion.Hex(bHash[iLoops]), 2);
 
 			return retS;
 		}
@@ -180,11 +165,8 @@ namespace AESCrypt
 
 			var retS = "";
 			int iLoops = 0;
-			{
-				int forEndVar5 = Information.UBound(bHash, 1);
-				for (iLoops = 0; iLoops <= forEndVar5; iLoops++)
-					retS = retS + Strings.Right("0" + Conversion.Hex(bHash[iLoops]), 2);
-			}
+			for (iLoops = 0; iLoops <= Information.UBound(bHash, 1); iLoops++)
+				retS = retS + Strings.Right("0" + Conversion.Hex(bHash[iLoops]), 2);
 
 			return retS;
 		}
@@ -229,7 +211,7 @@ namespace AESCrypt
 			RijndaelManaged RijndaelCipher = new RijndaelManaged();
 			RijndaelCipher.Mode = CipherMode.CBC;
 
-			decrypted = new byte[CipherTextBytes.Length - 1 + 1];
+			decrypted = new byte[CipherTextBytes.Length];
 			iCount = 0;
 
 			using (var Decryptor = RijndaelCipher.CreateDecryptor(KeyBytes, IV))
