@@ -56,7 +56,7 @@ namespace AESCrypt
 			}
 
 			byte[] bFilebytes = new byte[] { 0 };
-			string sD = "";
+			string sEncryptedText = "";
 			try
 			{
 				switch (sOperator)
@@ -69,7 +69,7 @@ namespace AESCrypt
 
 					case "-D":
 						{
-							sD = File.ReadAllText(sFilename);
+							sEncryptedText = File.ReadAllText(sFilename);
 							break;
 						}
 				}
@@ -122,7 +122,7 @@ namespace AESCrypt
 					case "-D":
 						{
 							Console.WriteLine("Decrypting " + sFilename + "...");
-							recoveredStringArray = sD.Split('|');
+							recoveredStringArray = sEncryptedText.Split('|');
 							iOriginalLen = Conversions.ToLong(recoveredStringArray[0]);
 							encryptedBytes = NetCryptoWrapper.fAESDecrypt_Byte(Convert.FromBase64String(recoveredStringArray[1]), pass);
 							Array.Resize(ref encryptedBytes, checked((int)iOriginalLen + 1));
